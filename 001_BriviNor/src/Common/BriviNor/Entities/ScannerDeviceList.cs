@@ -1,0 +1,24 @@
+using System.Collections.Generic;
+using Newtonsoft.Json;
+
+namespace BriviNor.Entities
+{
+	public class ScannerDeviceList
+	{
+		public ScannerDeviceList()
+		{
+			this.DeviceList = new List<ScannerDevice> ();
+		}
+		public List<ScannerDevice> DeviceList { get; set; }
+
+		public static ScannerDeviceList Deserialize(string json)
+		{
+			return (ScannerDeviceList) JsonConvert.DeserializeObject<ScannerDeviceList> (json);
+		}
+
+		public string Serialize()
+		{
+			return JsonConvert.SerializeObject(this);
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace BriviNor
+{
+	public interface IBriviNor
+	{
+		void AddMessage(string message);
+        void Log();
+        string ShowGUI();
+	}
+}

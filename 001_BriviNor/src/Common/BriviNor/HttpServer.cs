@@ -260,7 +260,7 @@ namespace BriviNor
 							if (imageCount != 0) {
 								images += ", ";
 							}
-							images += String.Format (imgJSON, 1, "JPEG", Convert.ToBase64String (arrImage));
+							images += String.Format (imgJSON, imageCount + 1, imageFormat.Equals(ImageFormat.Png) ? "PNG" : "JPEG", Convert.ToBase64String (arrImage));
 							imageCount++;
 						}
 						e.Image.Dispose ();

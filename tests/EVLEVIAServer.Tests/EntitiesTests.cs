@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using BriviNor.Entities;
 using Xunit;
 
@@ -13,6 +16,22 @@ namespace EVLEVIAServer.Tests
 
 			var device = Assert.Single(ScannerDeviceList.Deserialize(list.Serialize()).DeviceList);
 			Assert.Equal(new object[] { 3, "3", "Contoso Scanner", false }, new object[] { device.Index, device.DeviceKey, device.DeviceName, device.IsLocal });
+		}
+
+		[Fact]
+		public void ProcessPortFindsTheProcessThatListensOnAPort()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			try {
+				var found = EVLEVIAProcessPort.GetNetStatPortsByPortNumber(port);
+				Assert.Equal(Process.GetCurrentProcess().Id, found.ProcessId);
+				Assert.Equal(Process.GetCurrentProcess().ProcessName, found.ProcessName);
+			} finally {
+				listener.Stop();
+			}
+			Assert.Null(EVLEVIAProcessPort.GetNetStatPortsByPortNumber(port));
 		}
 	}
 }

@@ -33,5 +33,30 @@ namespace EVLEVIAServer.Tests
 			}
 			Assert.Null(EVLEVIAProcessPort.GetNetStatPortsByPortNumber(port));
 		}
+
+		// A process in a session of its own, whose leader's environment holds the given SSH_CLIENT, or none.
+		private static string SessionIP(string sshClient)
+		{
+			var start = new ProcessStartInfo("setsid", "sh -c \"echo started; exec sleep 60\"") { UseShellExecute = false, RedirectStandardOutput = true };
+			start.EnvironmentVariables.Remove("SSH_CLIENT");
+			if (sshClient != null) {
+				start.EnvironmentVariables["SSH_CLIENT"] = sshClient;
+			}
+			using (var leader = Process.Start(start)) {
+				leader.StandardOutput.ReadLine();
+				try {
+					return WTSApi.GetSessionIP(leader.Id);
+				} finally {
+					leader.Kill();
+				}
+			}
+		}
+
+		[Fact]
+		public void SessionIPIsTheAddressOfTheSessionsRemoteClient()
+		{
+			Assert.Equal("192.0.2.7", SessionIP("192.0.2.7 50000 22"));
+			Assert.Equal("", SessionIP(null));
+		}
 	}
 }

@@ -20,7 +20,7 @@ int WTSQuerySessionInformation(void *server, int sessionId, int infoClass, void 
 	pid_t leader = sessionId == -1 ? getsid(0) : sessionId;
 	char path[64], ip[64] = "", *entry = NULL;
 	size_t size = 0;
-	FILE *environ;
+	FILE *environment;
 	WTS_CLIENT_ADDRESS *clientAddress;
 
 	*buffer = NULL;
@@ -28,13 +28,13 @@ int WTSQuerySessionInformation(void *server, int sessionId, int infoClass, void 
 	if (infoClass != 14 || getsid(leader) != leader)
 		return 0;
 	snprintf(path, sizeof path, "/proc/%d/environ", (int)leader);
-	if ((environ = fopen(path, "r")) == NULL)
+	if ((environment = fopen(path, "r")) == NULL)
 		return 0;
-	while (getdelim(&entry, &size, '\0', environ) > 0)
+	while (getdelim(&entry, &size, '\0', environment) > 0)
 		if (strncmp(entry, "SSH_CLIENT=", 11) == 0)
 			sscanf(entry + 11, "%63s", ip);
 	free(entry);
-	fclose(environ);
+	fclose(environment);
 
 	clientAddress = calloc(1, sizeof *clientAddress);
 	if (inet_pton(AF_INET, ip, clientAddress->Address + 2) == 1)

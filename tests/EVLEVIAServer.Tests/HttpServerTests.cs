@@ -4,6 +4,8 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using BriviNor.Entities;
 using Newtonsoft.Json.Linq;
@@ -143,6 +145,21 @@ namespace EVLEVIAServer.Tests
 			Assert.Equal(ImageFormat.Jpeg, blackAndWhite[0].RawFormat);
 			Assert.Equal(new Size(60, 90), blackAndWhite[0].Size);
 			Assert.True(blackAndWhite[0].GetPixel(30, 45).GetBrightness() < 0.1f);
+		}
+
+		[Fact]
+		public void AClientThatHangsUpDuringAScanLeavesTheServiceRunning()
+		{
+			using (var client = new TcpClient("localhost", 18181)) {
+				var request = Encoding.ASCII.GetBytes("GET /getimage/true/0/png/4000/simplex/all/RGB HTTP/1.1\r\nHost: localhost\r\n\r\n");
+				client.GetStream().Write(request, 0, request.Length);
+				Thread.Sleep(100);
+				client.LingerState = new LingerOption(true, 0);
+			}
+			// the service logs a request once its answer is written
+			var log = Path.Combine(service.Folder, "eventlog", "EVLEVIA Server");
+			ServiceFixture.Wait(() => Directory.GetFiles(log).Any(f => File.ReadAllText(f).Contains("png, 4000")));
+			Assert.Equal("1.0.6", ServiceFixture.Get("/ping"));
 		}
 
 		[Fact]

@@ -38,6 +38,8 @@ namespace BriviNor
 		{
 			// create the listener
 			HttpListener httpListener = new HttpListener();
+			// a client that is gone can't be answered: a failed write must not end the process
+			httpListener.IgnoreWriteExceptions = true;
 
 			string prefixes = ConfigurationManager.AppSettings["HttpPrefixes"];
 			string port = ConfigurationManager.AppSettings["HttpPort"];

@@ -99,6 +99,7 @@ namespace EVLEVIAServer.Tests
 		public void SayHelloGreetsTheName()
 		{
 			Assert.StartsWith("Hello Ada. I am ", ServiceFixture.Get("/sayhello/Ada"));
+			Assert.StartsWith("Hello &lt;b&gt;Ada. I am ", ServiceFixture.Get("/sayhello/%3Cb%3EAda"));
 		}
 
 		[Fact]

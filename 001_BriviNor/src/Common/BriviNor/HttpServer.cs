@@ -177,7 +177,7 @@ namespace BriviNor
 
 		public string sayhello(string name)
 		{
-			return "Hello " + name + ". I am " + GetIP();
+			return "Hello " + WebUtility.HtmlEncode (name) + ". I am " + GetIP();
 		}
 
 		public string getscannerlist()

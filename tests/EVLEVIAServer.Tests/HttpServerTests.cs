@@ -116,6 +116,21 @@ namespace EVLEVIAServer.Tests
 		}
 
 		[Fact]
+		public void OnlyAWebPageFromAnAllowedOriginMayCallAndReadTheAnswer()
+		{
+			using (var client = new WebClient()) {
+				client.Headers["Origin"] = "http://localhost:8080";
+				Assert.Equal("1.0.6", client.DownloadString("http://localhost:18181/ping"));
+				Assert.Equal("http://localhost:8080", client.ResponseHeaders["Access-Control-Allow-Origin"]);
+
+				client.Headers["Origin"] = "http://foreign.example";
+				var e = Assert.Throws<WebException>(() => client.DownloadString("http://localhost:18181/showgui"));
+				Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)e.Response).StatusCode);
+				Assert.Null(e.Response.Headers["Access-Control-Allow-Origin"]);
+			}
+		}
+
+		[Fact]
 		public void ScannerListsHoldTheSourcesThatHaveAWiaTwin()
 		{
 			foreach (var method in new[] { "/getscannerlist", "/refreshscannerlist" }) {

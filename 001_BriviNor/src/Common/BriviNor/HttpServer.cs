@@ -121,8 +121,17 @@ namespace BriviNor
 				// declare method
 				MethodInfo m = this.GetType ().GetMethod(method);
 
-				// validate method is not null
-				if (m != null) {
+				// only the web pages whose origins are in HttpAllowedOrigins may call and read the answer
+				var origin = request.Headers ["Origin"];
+				var allowed = origin == null || (ConfigurationManager.AppSettings ["HttpAllowedOrigins"] ?? "").Split (new char[]{ ',' }).Select (i => i.Trim ()).Contains (origin);
+				if (origin != null && allowed) {
+					response.AddHeader ("Access-Control-Allow-Origin", origin);
+				}
+
+				if (!allowed) {
+					Application.AddMessage ("        403 Forbidden");
+					SendResponse (response, HttpStatusCode.Forbidden, "403 Forbidden");
+				} else if (m != null) { // validate method is not null
 					try {
 						string result = m.Invoke (this, parameters.ToArray()).ToString ();
 						SendResponse (response, HttpStatusCode.OK, result);
@@ -147,7 +156,6 @@ namespace BriviNor
 			response.StatusCode = (int)status;
 			response.SendChunked = true;
 			response.ContentEncoding = Encoding.UTF8;
-			response.AddHeader ("Access-Control-Allow-Origin", "*");
 			response.AddHeader ("Content-Type", "text/html");
 			response.OutputStream.Write (b, 0, b.Length);
 		}

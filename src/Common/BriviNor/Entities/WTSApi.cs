@@ -29,7 +29,7 @@ namespace BriviNor.Entities
         [DllImport("wtsapi32.dll")]
         private static extern void WTSFreeMemory(IntPtr pMemory);
 
-        [DllImport("Wtsapi32.dll")]
+        [DllImport("wtsapi32.dll")]
         private static extern bool WTSQuerySessionInformation(IntPtr hServer, int sessionId, WTS_INFO_CLASS wtsInfoClass, out IntPtr ppBuffer, out uint pBytesReturned);
 
         public static string GetSessionIP(int sessionId = -1)

@@ -192,13 +192,12 @@ namespace BriviNor
 		{
 			var list = new ScannerDeviceList ();
 
-			var localStr = "";
 			try{
 				using (var twn = new Twain32()) {
 					twn.OpenDSM();
 					var tempList = new List<ScannerDevice> ();
 					for (var i = 0; i < twn.SourcesCount; i++) {
-						tempList.Add(new ScannerDevice(i, i.ToString(), localStr + twn.GetSourceProductName(i), false));
+						tempList.Add(new ScannerDevice(i, i.ToString(), twn.GetSourceProductName(i), false));
 					}
 					list.DeviceList = tempList.Where(i => tempList.Select(p => p.DeviceName).Where(p => p.Contains("WIA") && p.Contains(i.DeviceName)).Count() > 0 && !i.DeviceName.Contains("WIA")).ToList();
 				}
@@ -227,10 +226,10 @@ namespace BriviNor
 					twn.OpenDataSource();
 
 					if (twn.Capabilities.XResolution.IsSupported(TwQC.Set)) {
-    					twn.Capabilities.XResolution.Set((float)Convert.ToInt32(resolution));
+    					twn.Capabilities.XResolution.Set(Convert.ToInt32(resolution));
 					}
 					if (twn.Capabilities.YResolution.IsSupported(TwQC.Set)) {
-    					twn.Capabilities.YResolution.Set((float)Convert.ToInt32(resolution));
+    					twn.Capabilities.YResolution.Set(Convert.ToInt32(resolution));
 					}
 					if (twn.Capabilities.PixelType.IsSupported(TwQC.Set)) {
 						if (pixelType == "RGB") {
@@ -293,8 +292,7 @@ namespace BriviNor
 
 		public string ping()
 		{
-			var result = "0";
-			result = this.Version;
+			var result = this.Version;
 			Application.AddMessage ("    Ping result: " + result);
 			return result;
 		}

@@ -13,7 +13,7 @@ namespace BriviNor.Entities
 
 		public static ScannerDeviceList Deserialize(string json)
 		{
-			return (ScannerDeviceList) JsonConvert.DeserializeObject<ScannerDeviceList> (json);
+			return JsonConvert.DeserializeObject<ScannerDeviceList> (json);
 		}
 
 		public string Serialize()

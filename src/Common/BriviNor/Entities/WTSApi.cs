@@ -34,7 +34,6 @@ namespace BriviNor.Entities
 
         public static string GetSessionIP(int sessionId = -1)
         {
-            int SessionId = sessionId;
             IntPtr serverHandle = IntPtr.Zero;
 
             IntPtr clientAddressPointer = IntPtr.Zero;
@@ -42,7 +41,7 @@ namespace BriviNor.Entities
             string retval = "";
 
             uint ByteCount = 0;
-            WTSQuerySessionInformation(serverHandle, SessionId, WTS_INFO_CLASS.WTSClientAddress, out clientAddressPointer, out ByteCount);
+            WTSQuerySessionInformation(serverHandle, sessionId, WTS_INFO_CLASS.WTSClientAddress, out clientAddressPointer, out ByteCount);
 
             WTS_CLIENT_ADDRESS clientAddress = (WTS_CLIENT_ADDRESS)Marshal.PtrToStructure(clientAddressPointer, typeof(WTS_CLIENT_ADDRESS));
             WTSFreeMemory(clientAddressPointer);

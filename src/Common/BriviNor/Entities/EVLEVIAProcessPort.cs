@@ -38,16 +38,15 @@ namespace BriviNor.Entities
 				StreamReader SR = P.StandardOutput;
 				StreamReader SRError = P.StandardError;
 
-				string strOuput = SR.ReadToEnd() + SRError.ReadToEnd();
+				string strOutput = SR.ReadToEnd() + SRError.ReadToEnd();
 
 				P.WaitForExit();
-				var exitCode = P.ExitCode;
 
-				if(exitCode.ToString() != "0") {
+				if(P.ExitCode != 0) {
 					throw new Exception("NetStat command failed.   This may require elevated permissions.");
 				}
 
-				string[] strEntries = Regex.Split(strOuput, "\r\n");
+				string[] strEntries = Regex.Split(strOutput, "\r\n");
 
 				foreach(string s in strEntries)
 					{
@@ -63,15 +62,6 @@ namespace BriviNor.Entities
 								if(Port_number == portNo)
 								{
 									int pid = (Paragraphs[1] == "UDP" ?  Convert.ToInt32 (Paragraphs[4]) : Convert.ToInt32 (Paragraphs[5]));
-
-									if(!IP_Port.Contains("1.1.1.1")) 
-									{
-										string.Format("{0}v4", Paragraphs[1]);
-									}
-									else 
-									{
-										string.Format("{0}v6", Paragraphs[1]);
-									}
 
 									ret = new EVLEVIAProcessPort(pid, Port_number);
 									break;

@@ -57,6 +57,13 @@ namespace EVLEVIAServer.Tests
 			Assert.True(done());
 		}
 
+		// Until an entry in the service's event log holds the text.
+		public void WaitForLogEntry(string text)
+		{
+			var log = Path.Combine(Folder, "eventlog", "EVLEVIA Server");
+			Wait(() => Directory.GetFiles(log).Any(f => File.ReadAllText(f).Contains(text)));
+		}
+
 		// The port is the one in App.config.
 		public static string Get(string path, HttpStatusCode status = HttpStatusCode.OK)
 		{
@@ -91,8 +98,7 @@ namespace EVLEVIAServer.Tests
 		public void PingGivesTheVersionAndTheServiceLogsItToTheEventLog()
 		{
 			Assert.Equal("1.0.6", ServiceFixture.Get("/ping"));
-			var log = Path.Combine(service.Folder, "eventlog", "EVLEVIA Server");
-			ServiceFixture.Wait(() => Directory.GetFiles(log).Any(f => File.ReadAllText(f).Contains("Ping result: 1.0.6")));
+			service.WaitForLogEntry("Ping result: 1.0.6");
 		}
 
 		[Fact]
@@ -173,8 +179,7 @@ namespace EVLEVIAServer.Tests
 				client.LingerState = new LingerOption(true, 0);
 			}
 			// the service logs a request once its answer is written
-			var log = Path.Combine(service.Folder, "eventlog", "EVLEVIA Server");
-			ServiceFixture.Wait(() => Directory.GetFiles(log).Any(f => File.ReadAllText(f).Contains("png, 4000")));
+			service.WaitForLogEntry("png, 4000");
 			Assert.Equal("1.0.6", ServiceFixture.Get("/ping"));
 		}
 
